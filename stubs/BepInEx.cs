@@ -7,23 +7,16 @@ namespace BepInEx {
 
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version) {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute {
-        public string ProcessName { get; }
-
         public BepInProcess(string ProcessName) {
-            this.ProcessName = ProcessName;
         }
     }
 
@@ -40,7 +33,7 @@ namespace BepInEx {
 namespace BepInEx.Logging {
 
     public class ManualLogSource {
-        public string SourceName { get; }
+        private readonly string SourceName;
 
         public ManualLogSource(string sourceName) {
             SourceName = sourceName;
