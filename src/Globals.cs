@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 
 namespace AthleticAnims {
     /// <summary>
@@ -18,9 +19,18 @@ namespace AthleticAnims {
         public int MotionTimeHash { get; set; } = -1;
         public int ForwardSpeedHash { get; set; } = -1;
         public int SidewaySpeedHash { get; set; } = -1;
-        public int CurrentSpeedSym { get; set; } = -1;
         public int TargetSpeedSym { get; set; } = -1;
-        public float DeltaSinceSymSwitchRequest { get; set; }
+
+        /// <summary>
+        /// The speed tier state of one animator, so that each player keeps its own.
+        /// </summary>
+        public class SpeedTier {
+            public int CurrentSpeedSym { get; set; } = -1;
+            public float DeltaSinceSymSwitchRequest { get; set; }
+        }
+
+        public ConditionalWeakTable<UnityEngine.Animator, SpeedTier> SpeedTiers { get; } =
+            new ConditionalWeakTable<UnityEngine.Animator, SpeedTier>();
 
         public Globals() {
             if (mInstance != null) {

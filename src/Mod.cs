@@ -324,6 +324,8 @@ namespace AthleticAnims
             static bool PatchPlayerUpdate(ref Animator ___m_animator)
             {
                 Globals globals = Globals.Instance();
+                // Each animator keeps its own tier and wait, so players don't share them.
+                Globals.SpeedTier tier = globals.SpeedTiers.GetOrCreateValue(___m_animator);
                 // currentStateInfo is read from layer 0.
                 var currentStateInfo = ___m_animator.GetCurrentAnimatorStateInfo(0);
 
@@ -349,23 +351,23 @@ namespace AthleticAnims
                     speedSym = 1;
                 }
 
-                if (globals.CurrentSpeedSym != speedSym)
+                if (tier.CurrentSpeedSym != speedSym)
                 {
                     // A change between two moving tiers is applied only after it has been
                     // requested for more than 0.1 s of accumulated frame time, so speeds hovering
                     // near a threshold don't flicker between blends. Changes to or from idle skip
                     // the wait and apply at once.
-                    if (globals.DeltaSinceSymSwitchRequest > 0.1f || speedSym == 0 || globals.CurrentSpeedSym == 0)
+                    if (tier.DeltaSinceSymSwitchRequest > 0.1f || speedSym == 0 || tier.CurrentSpeedSym == 0)
                     {
                         ___m_animator.SetInteger(globals.SpeedSymbolHash, speedSym);
-                        globals.DeltaSinceSymSwitchRequest = 0.0f;
-                        globals.CurrentSpeedSym = speedSym;
+                        tier.DeltaSinceSymSwitchRequest = 0.0f;
+                        tier.CurrentSpeedSym = speedSym;
                     }
                     else
-                        globals.DeltaSinceSymSwitchRequest += Time.deltaTime;
+                        tier.DeltaSinceSymSwitchRequest += Time.deltaTime;
                 }
                 else
-                    globals.DeltaSinceSymSwitchRequest = 0;
+                    tier.DeltaSinceSymSwitchRequest = 0;
 
                 // abs_speed is written every frame, while speed_symbol is written only when the
                 // tier actually changes.

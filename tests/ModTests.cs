@@ -46,6 +46,13 @@ public class ModTests {
             Assert.Equal((int)frames[i, 2], player.m_animator.GetInteger(SpeedSymbol));
             Assert.Equal(Math.Max(Math.Abs(frames[i, 0]), Math.Abs(frames[i, 1])), player.m_animator.GetFloat(AbsSpeed));
         }
+
+        // Another player's frames neither hold nor reset this one's tier.
+        var other = new Player { m_animator = new Animator() };
+        Frame(other, 0f, 0f);
+        Frame(player, 5f, 0f);
+        Frame(other, 2f, 0f);
+        Assert.Equal(2, other.m_animator.GetInteger(SpeedSymbol));
     }
 
     [Fact]
