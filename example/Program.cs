@@ -41,5 +41,6 @@ player.EquipItem(ashbringer);
 Console.WriteLine($"with Ashbringer: {animator.runtimeAnimatorController}, ph-mv-0-jog-unarmed plays " +
                   $"{(animator.runtimeAnimatorController as AnimatorOverrideController)?["ph-mv-0-jog-unarmed"]}");
 player.UnequipItem(ashbringer);
+Console.WriteLine($"with Ashbringer taken off: {animator.runtimeAnimatorController}");
 player.EquipItem(new ItemDrop.ItemData { m_dropPrefab = new GameObject("AxeBronze") });
 Console.WriteLine($"with another item: {animator.runtimeAnimatorController}");

@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -389,14 +390,22 @@ namespace AthleticAnims
             }
             #endregion
 
-            [HarmonyPatch(typeof(Humanoid), "EquipItem")]
+            [HarmonyPatch]
             internal static class PatchAnimOnEquip
             {
+                // Unequipping runs the same switch, so taking the sword off restores the stock
+                // controller.
+                static IEnumerable<MethodBase> TargetMethods()
+                {
+                    yield return AccessTools.Method(typeof(Humanoid), "EquipItem");
+                    yield return AccessTools.Method(typeof(Humanoid), "UnequipItem");
+                }
+
                 static void Postfix()
                 {
-                    // The postfix runs for every Humanoid that equips an item, but it always
-                    // switches the local player's animator. The switch is evaluated against the
-                    // local player's current equipment, not against the humanoid that made the
+                    // The postfix runs for every Humanoid that equips or unequips an item, but it
+                    // always switches the local player's animator. The switch is evaluated against
+                    // the local player's current equipment, not against the humanoid that made the
                     // call.
                     if (Player.m_localPlayer == null) return;
 

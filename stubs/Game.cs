@@ -21,6 +21,7 @@ public class Humanoid : Character {
         item.m_equipped = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnequipItem(ItemDrop.ItemData item) {
         item.m_equipped = false;
     }

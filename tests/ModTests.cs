@@ -93,8 +93,10 @@ public class ModTests {
         });
         Assert.IsType<AnimatorOverrideController>(player.m_animator.runtimeAnimatorController);
 
-        player.UnequipItem(ashbringer);
+        // An item with no drop prefab doesn't match, and unequipping the sword puts the stock back.
         Host.Output(() => player.EquipItem(new ItemDrop.ItemData()));
+        Assert.IsType<AnimatorOverrideController>(player.m_animator.runtimeAnimatorController);
+        Host.Output(() => player.UnequipItem(ashbringer));
         Assert.Same(stock, player.m_animator.runtimeAnimatorController);
     }
 }
