@@ -82,6 +82,7 @@ namespace AthleticAnims
                 if (null == assetBundle)
                 {
                     writer.Warning("failed to load bundle");
+                    if (null != newanim) newanim.Unload(false);
                     // Every exit returns true, so the game's own Player.Start always runs, with or
                     // without the custom animations. On an early return,
                     // animatorOverrideController keeps whatever value it had before.
@@ -91,6 +92,7 @@ namespace AthleticAnims
                 if (null == newanim)
                 {
                     writer.Warning("Failed to get new animations");
+                    assetBundle.Unload(false);
                     return true;
                 }
 
@@ -99,6 +101,8 @@ namespace AthleticAnims
                 if (null == athleticBase)
                 {
                     writer.Warning("failed to load custom RAC");
+                    assetBundle.Unload(false);
+                    newanim.Unload(false);
                     return true;
                 }
 
