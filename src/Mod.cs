@@ -67,14 +67,14 @@ namespace AthleticAnims
                 Globals.Instance().SidewaySpeedHash = Animator.StringToHash("sideway_speed");
 
                 writer.Info("loading bundle");
-                Assembly _assemblz = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
                 // Single throws if there is no resource name, or more than one, ending in this
                 // suffix. In that case Player.Start is never reached from here, because the
                 // exception ends the prefix.
-                var bundlename = _assemblz.GetManifestResourceNames().Single(str => str.EndsWith("athletic-anims-bundle"));
-                assetBundle = AssetBundle.LoadFromStream(_assemblz.GetManifestResourceStream(bundlename));
-                var callname = _assemblz.GetManifestResourceNames().Single(str => str.EndsWith("testanim"));
-                newanim = AssetBundle.LoadFromStream(_assemblz.GetManifestResourceStream(callname));
+                var bundlename = assembly.GetManifestResourceNames().Single(str => str.EndsWith("athletic-anims-bundle"));
+                assetBundle = AssetBundle.LoadFromStream(assembly.GetManifestResourceStream(bundlename));
+                var newanimname = assembly.GetManifestResourceNames().Single(str => str.EndsWith("testanim"));
+                newanim = AssetBundle.LoadFromStream(assembly.GetManifestResourceStream(newanimname));
                 // The flag is set before the null checks, so it is true even when a bundle failed
                 // to load.
                 loadedbundle = true;
