@@ -387,9 +387,7 @@ namespace AthleticAnims
             {
                 // This prefix only logs the numeric animation state and returns true, so
                 // SetAnimationState always runs unchanged.
-                var log = Console.Out;
-                var astate = (int)state;
-                log.WriteLine($"PatchSetAnimationState: {astate}");
+                Console.Out.WriteLine($"PatchSetAnimationState: {(int)state}");
                 return true;
             }
             #endregion
