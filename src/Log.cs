@@ -2,7 +2,7 @@ namespace AthleticAnims {
 
     // Log is a centralized place to handle logging. Don't use it to
     // instantiate static objects, because it depends on Globals,
-    // which is instantiated by Main.
+    // which is instantiated by Mod.
     public class Log {
         // Log.Writer logs messages out, after prefixing them with the
         // given string.
